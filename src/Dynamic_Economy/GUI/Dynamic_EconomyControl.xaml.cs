@@ -5,7 +5,6 @@ using Sandbox.Definitions;
 using Torch;
 using VRage.Game;
 using VRage.Game.ModAPI;
-using VRage.Game.ObjectBuilders.Definitions;
 using NLog;
 using System.Windows;            // For RoutedEventArgs
 using System.Windows.Controls;   // For UserControl, Button, TextBox

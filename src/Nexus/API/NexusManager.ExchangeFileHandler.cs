@@ -14,7 +14,6 @@ using Dynamic_Economy.Nexus;
 using Dynamic_Economy;
 using Dynamic_Economy.Config;
 using System.IO.Compression;
-using VRage.Game.Models;
 using static Dynamic_Economy.Nexus.NexusMessage;
 using System.Threading;
 

@@ -12,7 +12,6 @@ using Dynamic_Economy.Nexus;
 using Dynamic_Economy;
 using Dynamic_Economy.Config;
 using System.IO.Compression;
-using VRage.Game.Models;
 using static Dynamic_Economy.Nexus.NexusMessage;
 
 namespace Nexus.API
