@@ -89,7 +89,7 @@ namespace Dynamic_Economy
             }
 
 
-            var sortedAndFilteredOffers = offerList.OrderBy(o => o.OfferId);
+            var sortedAndFilteredOffers = offerList.OrderBy(o => 0);
 
             var sortFields = sortBy.ToLowerInvariant().Split(',').Where(s => !string.IsNullOrWhiteSpace(s));
             foreach (var field in sortFields)
@@ -120,7 +120,7 @@ namespace Dynamic_Economy
             }
 
             int startIndex = (pageNumber - 1) * 5;
-            var pagedOffers = sortedAndFilteredOffers.Skip(startIndex).Take(5);
+            var pagedOffers = sortedAndFilteredOffers.ThenBy(o => o.OfferId).Skip(startIndex).Take(5);
 
             var response = new StringBuilder();
             response.AppendLine($"Exchange Offers (Page {pageNumber}/{totalPages}):");

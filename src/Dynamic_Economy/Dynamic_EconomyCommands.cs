@@ -198,10 +198,9 @@ namespace Dynamic_Economy
                 return;
             }
 
-            // OfferId is the primary key, so every later sort term added with ThenBy only breaks
-            // ties among equal IDs. If the IDs are unique, the sort terms have no visible effect
-            // on the order.
-            IOrderedEnumerable<Offer> sortedOffers = offers.OrderBy(o => o.OfferId);
+            // The constant first key leaves the order to the sort terms added with ThenBy below,
+            // in the order given; OfferId is added last and only breaks the remaining ties.
+            IOrderedEnumerable<Offer> sortedOffers = offers.OrderBy(o => 0);
 
             // The sort argument is a comma-separated list, and a leading "-" marks a term as
             // descending. Empty terms are skipped, and unknown keys fall through the switch and
@@ -236,7 +235,7 @@ namespace Dynamic_Economy
             }
 
             int skip = (pageNumber - 1) * offersPerPage;
-            var offersToDisplay = sortedOffers.Skip(skip).Take(offersPerPage);
+            var offersToDisplay = sortedOffers.ThenBy(o => o.OfferId).Skip(skip).Take(offersPerPage);
 
             var chatMessage = new System.Text.StringBuilder();
             chatMessage.AppendLine($"Market Offers (Page {pageNumber}/{totalPages}):");
