@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Torch;
 
 namespace Dynamic_Economy.Utils
 {
@@ -35,12 +36,11 @@ namespace Dynamic_Economy.Utils
         {
             try
             {
-                string configPath = Path.Combine(StoragePath, "Dynamic_Economy", "Dynamic_EconomyConfig.cfg");
+                string configPath = Path.Combine(StoragePath, "Dynamic_Economy", "Config", "Dynamic_EconomyConfig.cfg");
 
                 if (File.Exists(configPath))
                 {
-                    string jsonConfig = File.ReadAllText(configPath);
-                    _config = JsonConvert.DeserializeObject<Dynamic_EconomyConfig>(jsonConfig);
+                    _config = Persistent<Dynamic_EconomyConfig>.Load(configPath).Data;
                 }
                 else
                 {
