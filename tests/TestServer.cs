@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using Dynamic_Economy;
+using Dynamic_Economy.Config;
+using Example;
+using Nexus;
+using Sandbox.Game.Entities;
+using Sandbox.Game.GameSystems.BankingAndCurrency;
+using Torch;
+using VRage;
+using VRage.Game;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// One server of the example host in a new temporary folder, with the Nexus stand-in as server 1,
+    /// its console output captured. The command cooldown is off unless a test sets it.
+    /// </summary>
+    public sealed class TestServer : IDisposable
+    {
+        private readonly StringWriter _output = new StringWriter();
+        private readonly TextWriter _console = Console.Out;
+        private NexusPlugin _nexus;
+
+        public string Storage { get; } = Path.Combine(Path.GetTempPath(), "de-test-" + Guid.NewGuid().ToString("N"));
+        public string NexusFolder => Path.Combine(Storage, "nexus");
+        public string Data => Path.Combine(Storage, "Dynamic_Economy");
+        public ExampleHost Host { get; private set; }
+
+        public TestServer(Action<Dynamic_EconomyConfig> configure = null)
+        {
+            var config = new Dynamic_EconomyConfig { CommandCooldownInSeconds = 0 };
+            configure?.Invoke(config);
+            Directory.CreateDirectory(Path.Combine(Data, "Config"));
+            new Persistent<Dynamic_EconomyConfig>(Path.Combine(Data, "Config", "Dynamic_EconomyConfig.cfg"), config).Save();
+            Console.SetOut(TextWriter.Synchronized(_output));
+            Program.LogToConsole();
+            Start();
+        }
+
+        /// <summary>Output since the last call.</summary>
+        public string Output()
+        {
+            var text = _output.ToString();
+            _output.GetStringBuilder().Clear();
+            return text;
+        }
+
+        public string Run(params string[] lines)
+        {
+            foreach (var line in lines) Host.Run(line);
+            return Output();
+        }
+
+        public void Start()
+        {
+            // The plugin looks Nexus up once per process; each test server is a new process to it.
+            Dynamic_EconomyMain.NexusInited = false;
+            _nexus = new NexusPlugin(NexusFolder, 1, "Test 1");
+            Host = new ExampleHost(Storage, _nexus);
+            Host.Start();
+        }
+
+        public void Restart()
+        {
+            Host.Stop();
+            Start();
+        }
+
+        public long Balance(string player) => MyBankingSystem.GetBalance(Host.Players[player].IdentityId);
+
+        public int Amount(string player, string definitionId)
+        {
+            MyDefinitionId.TryParse(definitionId, out var id);
+            return (int)Host.Players[player].Character.GetInventory().GetItemAmount(id);
+        }
+
+        public void Dispose()
+        {
+            Host.Stop();
+            Console.SetOut(_console);
+            try { Directory.Delete(Storage, true); } catch (IOException) { }
+        }
+    }
+}
