@@ -102,8 +102,8 @@ namespace Dynamic_Economy
             // The item types are loaded here and again when the session loads. The second load is
             // needed because game definitions may not be available until a session exists.
             _marketUtilities.LoadAvailableItemTypesAndSubtypes();
-            _priceAdjustmentUtilities = new PriceAdjustmentUtilities(_config.Data, StoragePath);
             TransactionHistoryUtilities.Initialize(StoragePath);
+            _priceAdjustmentUtilities = new PriceAdjustmentUtilities(_config.Data, StoragePath);
             
             Instance = this;
             
