@@ -4,6 +4,7 @@ using Torch.Commands;
 using Torch.Commands.Permissions;
 using Torch.API;
 using Torch.API.Managers;
+using NLog;
 using NLog.Fluent;
 using Nexus.API;
 using Sandbox.Game.World;
@@ -18,6 +19,8 @@ namespace Dynamic_Economy
     /// </summary>
     public class Dynamic_EconomyAdminCommands : CommandModule
     {
+        public static readonly Logger Log = LogManager.GetCurrentClassLogger();
+
         [Command("forcesync", "Nexus Force Sync all file")]
         [Permission(VRage.Game.ModAPI.MyPromoteLevel.Owner)]
         public void ForceSync(string confirmation = "")
