@@ -9,6 +9,7 @@ using Sandbox.Definitions;
 using Sandbox.ModAPI;
 using VRage.Game;
 using Sandbox.Game.GameSystems.BankingAndCurrency;
+using Sandbox.Game.World;
 using Nexus.API;
 using VRageMath;
 
@@ -225,7 +226,8 @@ namespace Dynamic_Economy.Network
 
             // Calculating total price and checking player balance
             double totalPrice = loadedOffer.Price * requestedQuantity;
-            long playerBalance = MyBankingSystem.GetBalance((long)steamSenderId);
+            long buyerIdentityId = MySession.Static.Players.TryGetIdentityId(steamSenderId);
+            long playerBalance = MyBankingSystem.GetBalance(buyerIdentityId);
             if (playerBalance < totalPrice)
             {
                 Log.Error("Player does not have enough funds.");
@@ -235,17 +237,17 @@ namespace Dynamic_Economy.Network
             // Transaction process
             if (_marketUtilities.AddItemToPlayer(steamSenderId, loadedOffer.ItemName, requestedQuantity))
             {
-                MyBankingSystem.ChangeBalance((long)steamSenderId, -(long)Math.Round(totalPrice));
+                MyBankingSystem.ChangeBalance(buyerIdentityId, -(long)Math.Round(totalPrice));
                 if (loadedOffer.Quantity > requestedQuantity)
                 {
                     loadedOffer.Quantity -= requestedQuantity;
-                    OfferUtilities.UpdateOffer(steamSenderId, loadedOffer);
+                    OfferUtilities.UpdateOffer(loadedOffer.SellerId, loadedOffer);
                     offer.Quantity = requestedQuantity;
                 }
                 else
                 {
                     // The whole offer was bought, remove it
-                    OfferUtilities.DeleteOffer(steamSenderId, loadedOffer.OfferId);
+                    OfferUtilities.DeleteOffer(loadedOffer.SellerId, loadedOffer.OfferId);
                     offer.Quantity = 0;
                 }
                 try
@@ -270,7 +272,7 @@ namespace Dynamic_Economy.Network
 
 
                 // Pay seller
-                MyBankingSystem.ChangeBalance((long)loadedOffer.SellerId, (long)Math.Round(totalPrice));
+                MyBankingSystem.ChangeBalance(loadedOffer.SellerIdentityId, (long)Math.Round(totalPrice));
 
                 // Send Message That Transaction Has Occured
                 message.Data = MyAPIGateway.Utilities.SerializeToBinary(offer);
