@@ -64,12 +64,6 @@ namespace Tests
             Host.Start();
         }
 
-        public void Restart()
-        {
-            Host.Stop();
-            Start();
-        }
-
         public long Balance(string player) => MyBankingSystem.GetBalance(Host.Players[player].IdentityId);
 
         public int Amount(string player, string definitionId)
