@@ -23,12 +23,12 @@ namespace Tests
     {
         private readonly StringWriter _output = new StringWriter();
         private readonly TextWriter _console = Console.Out;
-        private NexusPlugin _nexus;
 
         public string Storage { get; } = Path.Combine(Path.GetTempPath(), "de-test-" + Guid.NewGuid().ToString("N"));
         public string NexusFolder => Path.Combine(Storage, "nexus");
         public string Data => Path.Combine(Storage, "Dynamic_Economy");
         public ExampleHost Host { get; private set; }
+        public NexusPlugin Nexus { get; private set; }
 
         public TestServer(Action<Dynamic_EconomyConfig> configure = null)
         {
@@ -59,8 +59,8 @@ namespace Tests
         {
             // The plugin looks Nexus up once per process; each test server is a new process to it.
             Dynamic_EconomyMain.NexusInited = false;
-            _nexus = new NexusPlugin(NexusFolder, 1, "Test 1");
-            Host = new ExampleHost(Storage, _nexus);
+            Nexus = new NexusPlugin(NexusFolder, 1, "Test 1");
+            Host = new ExampleHost(Storage, Nexus);
             Host.Start();
         }
 
