@@ -134,8 +134,9 @@ namespace Nexus.API
         // Method to handle configuration messages
         private static void HandleConfigurationMessage(NexusMessage message)
         {
-            // A configuration message with no payload is dropped without any log entry.
-            if (message.ConfigData != null)
+            // A configuration message with no payload, such as a lobby announcement, is dropped
+            // without any log entry. An empty payload arrives as an empty array, not as null.
+            if (message.ConfigData != null && message.ConfigData.Length > 0)
             {
                 // Deserialize the configuration data
                 Dynamic_EconomyConfig deserializedConfig = MyAPIGateway.Utilities.SerializeFromBinary<Dynamic_EconomyConfig>(message.ConfigData);
