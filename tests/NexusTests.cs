@@ -68,6 +68,8 @@ namespace Tests
                 LeaveMessageFromServer2(server, new NexusMessage(2, 1, MyAPIGateway.Utilities.SerializeToBinary(config), NexusMessage.MessageType.Configuration));
                 Assert.Equal((7, 1.0), (server.Host.Plugin.Config.Threshold, server.Host.Plugin.Config.CommissionPercentage));
                 Assert.Contains("<Threshold>7</Threshold>", File.ReadAllText(Path.Combine(server.Data, "Config", "Dynamic_EconomyConfig.cfg")));
+                LeaveMessageFromServer2(server, new NexusMessage(2, 1, false, null, false, true));
+                Assert.Equal(7, server.Host.Plugin.Config.Threshold);
 
                 var exchange = "[{\"OfferId\":1,\"SellerNickname\":\"Exchange\",\"ItemName\":\"Gold Ingot\",\"Price\":80.0}]";
                 LeaveMessageFromServer2(server, new NexusMessage { Type = NexusMessage.MessageType.ExchangeFile, ExchangeFile = System.Text.Encoding.UTF8.GetBytes(exchange) });
@@ -113,25 +115,29 @@ namespace Tests
                 File.WriteAllText(Path.Combine(server.NexusFolder, "servers", "2"), $"{Process.GetCurrentProcess().Id} Test 2");
                 server.Run("Admin !exchange add \"Gold Ingot\" 100", "Alice !market add \"Iron Ingot\" 10 5", "Bob !market buy 1 4");
 
-                // A change within five seconds of the last one sent is skipped, so the files are
-                // touched again until each has been sent.
+                // A change within five seconds of the last one sent is skipped, and a send may read
+                // Exchange.dat while it is being rewritten, so the files are touched again until
+                // each has been sent whole.
                 var exchange = Path.Combine(server.Data, "Exchange", "Exchange.dat");
                 var transactions = Path.Combine(server.Data, "TransactionHistory", "AllTransactions.json");
                 NexusMessage[] messages = null;
                 for (var i = 0; i < 30; i++)
                 {
                     messages = MessagesForServer2(server);
-                    if (messages.Any(m => m.Type == NexusMessage.MessageType.ExchangeFile) && messages.Any(m => m.Type == NexusMessage.MessageType.TransactionFile)) break;
+                    if (messages.Any(m => m.Type == NexusMessage.MessageType.ExchangeFile && Text(m.ExchangeFile).Contains("Gold Ingot"))
+                        && messages.Any(m => m.Type == NexusMessage.MessageType.TransactionFile)) break;
                     File.SetLastWriteTime(exchange, DateTime.Now);
                     File.SetLastWriteTime(transactions, DateTime.Now);
                     System.Threading.Thread.Sleep(500);
                 }
 
-                Assert.Contains("Gold Ingot", System.Text.Encoding.UTF8.GetString(messages.First(m => m.Type == NexusMessage.MessageType.ExchangeFile).ExchangeFile));
+                Assert.Contains(messages, m => m.Type == NexusMessage.MessageType.ExchangeFile && Text(m.ExchangeFile).Contains("Gold Ingot"));
                 using (var zip = new ZipArchive(new MemoryStream(messages.First(m => m.Type == NexusMessage.MessageType.TransactionFile).TransactionFile)))
                     Assert.Contains(zip.Entries, e => e.Name == "AllTransactions.json");
             }
         }
+
+        private static string Text(byte[] data) => System.Text.Encoding.UTF8.GetString(data);
 
         [Fact]
         public void ForceSyncFromALinkedServerReplacesTheDataFolder()
