@@ -66,6 +66,9 @@ namespace Nexus.API
 
             if (e.ChangeType == WatcherChangeTypes.Changed)
             {
+                // The first event of a write can come before the writer has finished, and where
+                // the file is not locked meanwhile it would be read half written.
+                Thread.Sleep(DelayBetweenAttempts);
                 // If the 'Exchange.dat' file changes, send it to other servers
                 SendExchangeFileToAllServers();
             }
