@@ -115,29 +115,35 @@ namespace Tests
                 File.WriteAllText(Path.Combine(server.NexusFolder, "servers", "2"), $"{Process.GetCurrentProcess().Id} Test 2");
                 server.Run("Admin !exchange add \"Gold Ingot\" 100", "Alice !market add \"Iron Ingot\" 10 5", "Bob !market buy 1 4");
 
-                // A change within five seconds of the last one sent is skipped, and a send may read
-                // Exchange.dat while it is being rewritten, so the files are touched again until
-                // each has been sent whole.
+                // A change within five seconds of the last one sent is skipped, so the files are
+                // touched again until each has been sent.
                 var exchange = Path.Combine(server.Data, "Exchange", "Exchange.dat");
                 var transactions = Path.Combine(server.Data, "TransactionHistory", "AllTransactions.json");
-                NexusMessage[] messages = null;
-                for (var i = 0; i < 30; i++)
+                string sentExchange = null, sentTransactions = null;
+                for (var i = 0; i < 30 && (sentExchange == null || sentTransactions == null); i++)
                 {
-                    messages = MessagesForServer2(server);
-                    if (messages.Any(m => m.Type == NexusMessage.MessageType.ExchangeFile && Text(m.ExchangeFile).Contains("Gold Ingot"))
-                        && messages.Any(m => m.Type == NexusMessage.MessageType.TransactionFile)) break;
+                    System.Threading.Thread.Sleep(500);
+                    foreach (var message in MessagesForServer2(server))
+                    {
+                        if (message.Type == NexusMessage.MessageType.ExchangeFile)
+                            sentExchange = sentExchange ?? System.Text.Encoding.UTF8.GetString(message.ExchangeFile);
+                        if (message.Type == NexusMessage.MessageType.TransactionFile && sentTransactions == null)
+                            using (var zip = new ZipArchive(new MemoryStream(message.TransactionFile)))
+                            {
+                                var entry = zip.GetEntry("AllTransactions.json");
+                                if (entry != null)
+                                    using (var reader = new StreamReader(entry.Open())) sentTransactions = reader.ReadToEnd();
+                            }
+                    }
                     File.SetLastWriteTime(exchange, DateTime.Now);
                     File.SetLastWriteTime(transactions, DateTime.Now);
-                    System.Threading.Thread.Sleep(500);
                 }
 
-                Assert.Contains(messages, m => m.Type == NexusMessage.MessageType.ExchangeFile && Text(m.ExchangeFile).Contains("Gold Ingot"));
-                using (var zip = new ZipArchive(new MemoryStream(messages.First(m => m.Type == NexusMessage.MessageType.TransactionFile).TransactionFile)))
-                    Assert.Contains(zip.Entries, e => e.Name == "AllTransactions.json");
+                // What was sent first is the whole file, not one read while it was being written.
+                Assert.Contains("Gold Ingot", sentExchange);
+                Assert.Contains("Iron Ingot", sentTransactions);
             }
         }
-
-        private static string Text(byte[] data) => System.Text.Encoding.UTF8.GetString(data);
 
         [Fact]
         public void ForceSyncFromALinkedServerReplacesTheDataFolder()
