@@ -6,8 +6,6 @@ namespace Tests
 {
     public class ExchangeTests
     {
-        private const string Iron = "MyObjectBuilder_Ingot/Iron";
-
         [Fact]
         public void OnlyTheOwnerAddsAndDeletesExchangeOffers()
         {
@@ -50,7 +48,7 @@ namespace Tests
                 var offer = OfferUtilities.LoadOfferExchange(1);
                 Assert.Equal(110, Math.Round(offer.Price, 6));
                 Assert.Equal(0, offer.ItemsSold);
-                Assert.Equal(5, server.Amount("Bob", Iron));
+                Assert.Equal(5, server.Amount("Bob", TestServer.Iron));
                 Assert.Equal(10000 - 500, server.Balance("Bob"));
             }
         }
@@ -64,7 +62,7 @@ namespace Tests
 
                 Assert.Contains("You sold 5 x Iron Ingot for 500 SC.", server.Run("Alice !exchange sell 1 5"));
                 Assert.Equal(80, Math.Round(OfferUtilities.LoadOfferExchange(1).Price, 6));
-                Assert.Equal(195, server.Amount("Alice", Iron));
+                Assert.Equal(195, server.Amount("Alice", TestServer.Iron));
                 Assert.Equal(10500, server.Balance("Alice"));
 
                 Assert.Contains("You do not have enough items", server.Run("Bob !exchange sell 1 1"));

@@ -5,8 +5,6 @@ namespace Tests
 {
     public class GuiTests
     {
-        private const string Iron = "MyObjectBuilder_Ingot/Iron";
-
         [Fact]
         public void GuiAddListsTheOfferThenOffersAndRevokeAnswerTheClient()
         {
@@ -14,7 +12,7 @@ namespace Tests
             {
                 var output = server.Run("Alice gui add MyObjectBuilder_Ingot/Iron 10 5");
                 Assert.Contains("[client] AddOffer (1 offers)\n  [ID: 1] 'Alice' Iron Ingot (MyObjectBuilder_Ingot/Iron) x10 for 5", output.Replace("\r", ""));
-                Assert.Equal(190, server.Amount("Alice", Iron));
+                Assert.Equal(190, server.Amount("Alice", TestServer.Iron));
 
                 output = server.Run("Bob gui offers");
                 Assert.Contains("bytes to 1002", output);
@@ -23,7 +21,7 @@ namespace Tests
                 output = server.Run("Alice gui revoke 1");
                 Assert.Contains("Offer with ID 1 has been successfully revoked.", output);
                 Assert.Contains("[client] RevokeOffer (0 offers) offer 1", output);
-                Assert.Equal(200, server.Amount("Alice", Iron));
+                Assert.Equal(200, server.Amount("Alice", TestServer.Iron));
                 Assert.Empty(OfferUtilities.GetAllOffers());
 
                 Assert.Contains("Failed to remove items", server.Run("Bob gui add MyObjectBuilder_Ingot/Iron 1 5"));
@@ -39,7 +37,7 @@ namespace Tests
                 server.Run("Alice !market add \"Iron Ingot\" 10 5");
 
                 Assert.Contains("Successfully purchased 4x Iron Ingot for 20 credits.", server.Run("Bob gui buy 1 4"));
-                Assert.Equal(4, server.Amount("Bob", Iron));
+                Assert.Equal(4, server.Amount("Bob", TestServer.Iron));
                 Assert.Equal(10000 - 20, server.Balance("Bob"));
                 Assert.Equal(10000 - 2 + 20, server.Balance("Alice"));
                 Assert.Equal(6, OfferUtilities.LoadOfferById(1).Quantity);

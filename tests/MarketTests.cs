@@ -7,8 +7,6 @@ namespace Tests
 {
     public class MarketTests
     {
-        private const string Iron = "MyObjectBuilder_Ingot/Iron";
-
         [Fact]
         public void StartThenAddListsOfferAndChargesCommission()
         {
@@ -20,7 +18,7 @@ namespace Tests
                 var output = server.Run("Alice !market add \"Iron Ingot\" 10 5");
 
                 Assert.Contains("Added offer: Iron Ingot x10 for 5 each", output);
-                Assert.Equal(190, server.Amount("Alice", Iron));
+                Assert.Equal(190, server.Amount("Alice", TestServer.Iron));
                 Assert.Equal(10000 - 2, server.Balance("Alice"));
                 var offer = Assert.Single(OfferUtilities.GetOffersForPlayer(1001));
                 Assert.Equal(("Iron Ingot", 10, 5.0, 2001L), (offer.ItemName, offer.Quantity, offer.Price, offer.SellerIdentityId));
@@ -52,7 +50,7 @@ namespace Tests
                 output = server.Run("Admin !market add \"Iron Ingot\" 1 5", "Admin !market add \"Iron Ingot\" 1 5");
                 Assert.Contains("Wait 9m 59s to use this command again.", output);
                 Assert.Single(OfferUtilities.GetAllOffers());
-                Assert.Equal(99, server.Amount("Admin", Iron));
+                Assert.Equal(99, server.Amount("Admin", TestServer.Iron));
             }
         }
 
@@ -103,14 +101,14 @@ namespace Tests
 
                 Assert.Contains("[chat MARKET -> Bob(1002)] Purchased 4 x Iron Ingot for 20 SC. Remaining in offer: 6", output);
                 Assert.Contains("[chat MARKET -> Alice(1001)] Bob purchased 4 x Iron Ingot for 20 SC.", output);
-                Assert.Equal(4, server.Amount("Bob", Iron));
+                Assert.Equal(4, server.Amount("Bob", TestServer.Iron));
                 Assert.Equal(10000 - 20, server.Balance("Bob"));
                 Assert.Equal(10000 - 2 + 20, server.Balance("Alice"));
                 Assert.Equal(6, OfferUtilities.LoadOfferById(1).Quantity);
 
                 server.Run("Bob !market buy 1 6");
                 Assert.Empty(OfferUtilities.GetAllOffers());
-                Assert.Equal(10, server.Amount("Bob", Iron));
+                Assert.Equal(10, server.Amount("Bob", TestServer.Iron));
             }
         }
 
@@ -130,7 +128,7 @@ namespace Tests
                 Assert.Contains("Quantity must be positive.", output);
                 Assert.Equal(100, OfferUtilities.LoadOfferById(1).Quantity);
                 Assert.Equal(10000, server.Balance("Bob"));
-                Assert.Equal(0, server.Amount("Bob", Iron));
+                Assert.Equal(0, server.Amount("Bob", TestServer.Iron));
             }
         }
 
@@ -143,7 +141,7 @@ namespace Tests
 
                 Assert.Contains("Failed to revoke offer with ID: 1", server.Run("Bob !market revoke 1"));
                 Assert.Contains("Successfully revoked offer with ID: 1. You received back Iron Ingot x10.", server.Run("Alice !market revoke 1"));
-                Assert.Equal(200, server.Amount("Alice", Iron));
+                Assert.Equal(200, server.Amount("Alice", TestServer.Iron));
                 Assert.Empty(OfferUtilities.GetAllOffers());
             }
         }

@@ -21,6 +21,8 @@ namespace Tests
     /// </summary>
     public sealed class TestServer : IDisposable
     {
+        public const string Iron = "MyObjectBuilder_Ingot/Iron";
+
         private readonly StringWriter _output = new StringWriter();
         private readonly TextWriter _console = Console.Out;
 
