@@ -20,7 +20,6 @@ namespace VRage
 
         public static explicit operator MyFixedPoint(int value) => new MyFixedPoint(value);
         public static explicit operator MyFixedPoint(float value) => new MyFixedPoint((decimal)value);
-        public static explicit operator MyFixedPoint(double value) => new MyFixedPoint((decimal)value);
         public static explicit operator int(MyFixedPoint value) => (int)value._value;
         public static MyFixedPoint operator +(MyFixedPoint a, MyFixedPoint b) => new MyFixedPoint(a._value + b._value);
         public static MyFixedPoint operator -(MyFixedPoint a, MyFixedPoint b) => new MyFixedPoint(a._value - b._value);
