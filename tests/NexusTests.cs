@@ -113,6 +113,9 @@ namespace Tests
             {
                 Directory.CreateDirectory(Path.Combine(server.NexusFolder, "inbox", "2"));
                 File.WriteAllText(Path.Combine(server.NexusFolder, "servers", "2"), $"{Process.GetCurrentProcess().Id} Test 2");
+                // A file event of the previous test server may still be on its way; what it sends is not this test's.
+                System.Threading.Thread.Sleep(500);
+                foreach (var file in Directory.GetFiles(Path.Combine(server.NexusFolder, "inbox", "2"))) File.Delete(file);
                 server.Run("Admin !exchange add \"Gold Ingot\" 100", "Alice !market add \"Iron Ingot\" 10 5", "Bob !market buy 1 4");
 
                 // A change within five seconds of the last one sent is skipped, so the files are

@@ -1,9 +1,11 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Dynamic_Economy;
 using Dynamic_Economy.Config;
 using Example;
 using Nexus;
+using Nexus.API;
 using Sandbox.Game.Entities;
 using Sandbox.Game.GameSystems.BankingAndCurrency;
 using Torch;
@@ -77,6 +79,9 @@ namespace Tests
         public void Dispose()
         {
             Host.Stop();
+            // The plugin's file watchers last as long as its process; each test server is a process of its own.
+            foreach (var watcher in new[] { "_watcher", "_transactionFileWatcher" })
+                (typeof(NexusManager).GetField(watcher, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) as FileSystemWatcher)?.Dispose();
             Console.SetOut(_console);
             try { Directory.Delete(Storage, true); } catch (IOException) { }
         }
