@@ -28,7 +28,18 @@ namespace Tests
         private readonly StringWriter _output = new StringWriter();
         private readonly TextWriter _console = Console.Out;
 
-        public string Storage { get; } = Path.Combine(Path.GetTempPath(), "de-test-" + Guid.NewGuid().ToString("N"));
+        /// <summary>
+        /// The test servers' folders, cleared once per run: a file event still on its way when a
+        /// test ends would fail on a folder deleted under it.
+        /// </summary>
+        private static readonly string Root = Path.Combine(Path.GetTempPath(), "dynamic-economy-tests");
+
+        static TestServer()
+        {
+            if (Directory.Exists(Root)) Directory.Delete(Root, true);
+        }
+
+        public string Storage { get; } = Path.Combine(Root, Guid.NewGuid().ToString("N"));
         public string NexusFolder => Path.Combine(Storage, "nexus");
         public string Data => Path.Combine(Storage, "Dynamic_Economy");
         public ExampleHost Host { get; private set; }
@@ -83,7 +94,6 @@ namespace Tests
             foreach (var watcher in new[] { "_watcher", "_transactionFileWatcher" })
                 (typeof(NexusManager).GetField(watcher, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) as FileSystemWatcher)?.Dispose();
             Console.SetOut(_console);
-            try { Directory.Delete(Storage, true); } catch (IOException) { }
         }
     }
 }
