@@ -230,12 +230,15 @@ namespace Example
         {
             if (channel != GuiChannel) return;
             var message = MyAPIGateway.Utilities.SerializeFromBinary<GuiMessage>(data);
+            if (message.MsgType == GuiMessage.Type.RevokeOffer)
+            {
+                Console.WriteLine($"[client] RevokeOffer (0 offers) offer {BitConverter.ToInt32(message.Data, 0)}");
+                return;
+            }
             var offers = message.MsgType == GuiMessage.Type.RequestOffers
                 ? MyAPIGateway.Utilities.SerializeFromBinary<List<Offer>>(message.Data)
-                : message.MsgType == GuiMessage.Type.RevokeOffer ? new List<Offer>() : new List<Offer> { MyAPIGateway.Utilities.SerializeFromBinary<Offer>(message.Data) };
-            var detail = message.MsgType == GuiMessage.Type.RevokeOffer
-                ? $" offer {BitConverter.ToInt32(message.Data, 0)}"
-                : string.Concat(offers.Select(o => $"\n  [ID: {o.OfferId}] '{o.SellerNickname}' {o.ItemName} ({o.DefinitionId}) x{o.Quantity} for {o.Price}"));
+                : new List<Offer> { MyAPIGateway.Utilities.SerializeFromBinary<Offer>(message.Data) };
+            var detail = string.Concat(offers.Select(o => $"\n  [ID: {o.OfferId}] '{o.SellerNickname}' {o.ItemName} ({o.DefinitionId}) x{o.Quantity} for {o.Price}"));
             Console.WriteLine($"[client] {message.MsgType} ({offers.Count} offers){detail}");
         }
     }
