@@ -25,7 +25,9 @@ namespace Tests
                 Assert.Empty(OfferUtilities.GetAllOffers());
 
                 Assert.Contains("Failed to remove items", server.Run("Bob gui add MyObjectBuilder_Ingot/Iron 1 5"));
+                Assert.Contains("Invalid offer price: -5", server.Run("Alice gui add MyObjectBuilder_Ingot/Iron 1 -5"));
                 Assert.Empty(OfferUtilities.GetAllOffers());
+                Assert.Equal(200, server.Amount("Alice", TestServer.Iron));
             }
         }
 

@@ -80,6 +80,12 @@ namespace Dynamic_Economy.Network
                         Log.Error($"Invalid offer quantity: {offer.Quantity}");
                         return;
                     }
+                    // As for "!market add", a negative price would make a buyer be paid by the seller.
+                    if (offer.Price < 0 || double.IsNaN(offer.Price) || double.IsInfinity(offer.Price))
+                    {
+                        Log.Error($"Invalid offer price: {offer.Price}");
+                        return;
+                    }
                     offer.IsServerOffer = false;
                     // Remove items from the player's inventory
                     bool removed = _marketUtilities.RemoveItemFromPlayerGUI(steamSenderId, definitionId, offer.Quantity);
