@@ -102,6 +102,7 @@ namespace Tests
                     messages.Select(m => m.Type));
                 Assert.Equal(10, MyAPIGateway.Utilities.SerializeFromBinary<Offer>(messages[1].PlayerOffers).Quantity);
                 Assert.Equal(4, MyAPIGateway.Utilities.SerializeFromBinary<Offer>(messages[2].PlayerOffers).Quantity);
+                Assert.Equal((1, 2, true, 1), (messages[0].fromServerID, messages[0].toServerID, messages[0].isLobbyReply, messages[0].lobbyServerData.ServerID));
                 Assert.False(Directory.Exists(Path.Combine(server.NexusFolder, "inbox", "3")));
             }
         }

@@ -29,6 +29,8 @@ namespace Nexus.API
 
         public void SendMessageToServer(int serverID, byte[] message) => Nexus?.Send(serverID, CrossServerModID, message);
 
+        /// <summary>Sent between servers inside the plugin's messages, so it is serialisable.</summary>
+        [ProtoBuf.ProtoContract(ImplicitFields = ProtoBuf.ImplicitFields.AllPublic)]
         public class Server
         {
             public string Name;

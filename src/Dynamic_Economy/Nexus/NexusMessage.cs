@@ -9,11 +9,17 @@ namespace Dynamic_Economy.Nexus
 
     public class NexusMessage
     {
+        [ProtoMember(9)]
         public readonly int fromServerID;
+        [ProtoMember(10)]
         public readonly int toServerID;
+        [ProtoMember(11)]
         public readonly bool isTestAnnouncement;
+        [ProtoMember(12)]
         public readonly bool requestLobbyServer;
+        [ProtoMember(13)]
         public readonly NexusAPI.Server lobbyServerData;
+        [ProtoMember(14)]
         public readonly bool isLobbyReply;
 
         [ProtoMember(1)]
