@@ -54,6 +54,20 @@ namespace Tests
         }
 
         [Fact]
+        public void AThresholdOfZeroLeavesThePriceAndTheBuyEnds()
+        {
+            using (var server = new TestServer(c => c.Threshold = 0))
+            {
+                server.Run("Admin !exchange add \"Iron Ingot\" 100");
+
+                var buy = System.Threading.Tasks.Task.Run(() => server.Run("Bob !exchange buy 1 2"));
+                Assert.True(buy.Wait(10000));
+                Assert.Contains("Purchased 2 x Iron Ingot for 200 SC.", buy.Result);
+                Assert.Equal(100, OfferUtilities.LoadOfferExchange(1).Price);
+            }
+        }
+
+        [Fact]
         public void SellingAThresholdLowersThePriceAndPaysTheSeller()
         {
             using (var server = new TestServer(c => { c.Threshold = 5; c.DecreaseRatePercentage = 20; }))

@@ -84,6 +84,24 @@ namespace Tests
                 Assert.Equal(new[] { 4, 3, 2, 1 }, ListedIds(server.Run("Bob !market offers 1 name,price")));
                 Assert.Equal(new[] { 1, 2, 3, 4 }, ListedIds(server.Run("Bob !market offers")));
                 Assert.Contains("Please choose between 1 and 1", server.Run("Bob !market offers 2"));
+                Assert.Contains("This command can only be run by a player.", server.Run("!market offers"));
+            }
+        }
+
+        [Fact]
+        public void AnEmptyOrBrokenOfferFileLosesNoOtherOffers()
+        {
+            using (var server = new TestServer())
+            {
+                server.Run("Alice !market add \"Iron Ingot\" 10 5");
+                File.WriteAllText(Path.Combine(server.Data, "Offers", "1003.dat"), "");
+                server.Run("Bob !market add \"Computer\" 1 30");
+                Assert.Equal(new[] { 1, 2 }, ListedIds(server.Run("Bob !market offers")));
+
+                var bobs = Path.Combine(server.Data, "Offers", "1002.dat");
+                File.WriteAllText(bobs, File.ReadAllText(bobs).TrimEnd(']'));
+                server.Run("Bob !market add \"Computer\" 1 40");
+                Assert.Contains("\"Price\":30.0", File.ReadAllText(bobs));
             }
         }
 

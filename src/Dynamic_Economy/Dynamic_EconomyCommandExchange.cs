@@ -79,6 +79,13 @@ namespace Dynamic_Economy
         [Permission(MyPromoteLevel.None)]
         public void ExchangeOffers(int pageNumber = 1, string sortBy = "")
         {
+            if (Context.Player == null)
+            {
+                Context.Respond("This command can only be run by a player.");
+                Log.Info("This command can only be run by a player.");
+                return;
+            }
+
             var offerList = OfferUtilities.GetExchangeOffers();
 
 
@@ -167,7 +174,7 @@ namespace Dynamic_Economy
 
 
             double totalPrice = offer.Price * quantity;
-            if (Context.Player.TryGetBalanceInfo(out long balance) && balance < totalPrice)
+            if (!Context.Player.TryGetBalanceInfo(out long balance) || balance < totalPrice)
             {
                 Dynamic_EconomyMain.ChatManager.SendMessageAsOther("EXCHANGE", $"You do not have enough funds to cover the cost of {Math.Round(totalPrice, 2)} {CurrencySymbol}.", Color.Red, Context.Player.SteamUserId);
                 return;

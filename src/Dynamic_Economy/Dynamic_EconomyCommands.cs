@@ -189,8 +189,13 @@ namespace Dynamic_Economy
         [Permission(MyPromoteLevel.None)]
         public void ShowOffers(int pageNumber = 1, string sortBy = "")
         {
-            // Unlike the other commands, this one has no check that the caller is a player, so
-            // Context.Player is dereferenced directly when replying.
+            if (Context.Player == null)
+            {
+                Context.Respond("This command can only be run by a player.");
+                Log.Info("This command can only be run by a player.");
+                return;
+            }
+
             var offers = OfferUtilities.GetAllOffers();
             if (offers.Count == 0)
             {

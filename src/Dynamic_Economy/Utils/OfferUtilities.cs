@@ -74,11 +74,13 @@ namespace Dynamic_Economy.Utils
                 offer.OfferId = allOffers.Any() ? allOffers.Max(o => o.OfferId) + 1 : 1;
 
                 // Reads the seller's current list before adding, so the write below replaces the
-                // file with old offers plus the new one rather than only the new one.
-                var allPlayerOffers = GetOffersForPlayer(steamId);
+                // file with old offers plus the new one rather than only the new one. The file is
+                // read here without the fallbacks of GetOffersForPlayer, so a file that cannot be
+                // read or parsed fails the save instead of being replaced by the new offer alone.
+                string filePath = Path.Combine(offerFolder, $"{steamId}.dat");
+                var allPlayerOffers = File.Exists(filePath) ? JsonConvert.DeserializeObject<List<Offer>>(File.ReadAllText(filePath)) ?? new List<Offer>() : new List<Offer>();
                 allPlayerOffers.Add(offer);
 
-                string filePath = Path.Combine(offerFolder, $"{steamId}.dat");
                 File.WriteAllText(filePath, SerializeOffers(allPlayerOffers));
             }
             catch (Exception ex)
@@ -317,14 +319,14 @@ namespace Dynamic_Economy.Utils
         }
 
         /// <summary>
-        /// An empty string or "null" in the file deserializes to null, which AddRange callers would
-        /// then throw on. GetExchangeOffers guards against this.
+        /// An empty string or "null" in the file reads as no offers, so one such file does not
+        /// empty the merged list of GetAllOffers.
         /// </summary>
         private static List<Offer> DeserializeOffers(string serializedOffers)
         {
             try
             {
-                return JsonConvert.DeserializeObject<List<Offer>>(serializedOffers);
+                return JsonConvert.DeserializeObject<List<Offer>>(serializedOffers) ?? new List<Offer>();
             }
             catch (Exception ex)
             {
@@ -473,7 +475,14 @@ namespace Dynamic_Economy.Utils
             double increaseFactor = 1.0 + _config.IncreaseRatePercentage / 100.0;
             double decreaseFactor = 1.0 - _config.DecreaseRatePercentage / 100.0;
 
-            // A Threshold of zero or less never lowers ItemsSold, so this loop would not end.
+            // A Threshold of zero or less would never lower ItemsSold, so the loops below would
+            // not end; the price is then left as it is.
+            if (threshold <= 0)
+            {
+                Log.Error($"Threshold must be positive, but is {threshold}. The price is not adjusted.");
+                return;
+            }
+
             while (offer.ItemsSold >= threshold)
             {
                 offer.Price *= increaseFactor;
