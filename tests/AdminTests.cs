@@ -1,6 +1,7 @@
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using Dynamic_Economy.Config;
 using Dynamic_Economy.Utils;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -54,6 +55,51 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void PriceAdjustmentRaisesItemsBoughtBeyondWhatIsOffered()
+        {
+            using (var server = new TestServer(c => c.IsPriceAdjustmentEnabled = true))
+            {
+                server.Run("Alice !market add \"Iron Ingot\" 20 5", "Bob !market buy 1 12");
+
+                // 12 purchased against 8 offered is a shortage of 4: the price rises by 2 %.
+                RestartAsNewProcess(server);
+                Assert.Equal("[4]", WaitForHistory(Path.Combine(server.Data, "TransactionHistory", "DemandSupplyDifferences.json")));
+                Assert.Equal(5.1, OfferUtilities.LoadOfferById(1).Price, 6);
+            }
+        }
+
+        [Fact]
+        public void PriceAdjustmentEndsAtUnloadAfterBeingSwitchedOff()
+        {
+            using (var server = new TestServer(c => { c.IsPriceAdjustmentEnabled = true; c.DebugMode = true; }))
+            {
+                server.Host.Plugin.UpdateConfig(new Dynamic_EconomyConfig { DebugMode = true }, false);
+                server.Host.Stop();
+                var output = "";
+                for (var i = 0; i < 50 && !output.Contains("Price adjustment loop cancelled."); i++)
+                {
+                    Thread.Sleep(100);
+                    output += server.Output();
+                }
+                Assert.Contains("Price adjustment loop cancelled.", output);
+            }
+        }
+
+        [Fact]
+        public void AnUnreadablePurchaseLogIsNotReplacedByTheNextPurchase()
+        {
+            using (var server = new TestServer(c => c.IsPriceAdjustmentEnabled = true))
+            {
+                var log = Path.Combine(server.Data, "TransactionHistory", "AllTransactions.json");
+                File.WriteAllText(log, "[{\"BuyerId\":1002,\"ItemName\":\"Computer\",\"Quantity\":2}");
+
+                server.Run("Alice !market add \"Iron Ingot\" 10 5", "Bob !market buy 1 4");
+                Assert.Equal(6, OfferUtilities.LoadOfferById(1).Quantity);
+                Assert.Equal("[{\"BuyerId\":1002,\"ItemName\":\"Computer\",\"Quantity\":2}", File.ReadAllText(log));
+            }
+        }
+
         /// <summary>A new process has no history file path set until the plugin's Init sets it.</summary>
         private static void RestartAsNewProcess(TestServer server)
         {
@@ -66,7 +112,9 @@ namespace Tests
         {
             for (var i = 0; i < 100; i++)
             {
-                var text = File.Exists(path) ? JObject.Parse(File.ReadAllText(path))["Iron Ingot"]?.ToString(Newtonsoft.Json.Formatting.None) : null;
+                // The file may be read while the plugin is still writing it.
+                var content = File.Exists(path) ? File.ReadAllText(path) : "";
+                var text = content.EndsWith("}") ? JObject.Parse(content)["Iron Ingot"]?.ToString(Newtonsoft.Json.Formatting.None) : null;
                 if (text != null && text != previous) return text;
                 Thread.Sleep(100);
             }

@@ -148,12 +148,9 @@ namespace Dynamic_Economy
                     break;
                 case TorchSessionState.Unloading:
                     Log.Info("Session Unloading!");
-                    // This checks the current setting, so if adjustment is switched off
-                    // mid-session, a loop that was already running is not stopped here.
-                    if (Config.IsPriceAdjustmentEnabled)
-                    {
-                        _priceAdjustmentUtilities.StopPriceAdjustmentLoop();
-                    }
+                    // Stopped whatever the current setting, so a loop started while adjustment
+                    // was on ends even if it was switched off mid-session.
+                    _priceAdjustmentUtilities.StopPriceAdjustmentLoop();
                     break;
             }
         }

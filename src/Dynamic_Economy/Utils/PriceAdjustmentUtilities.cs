@@ -95,7 +95,7 @@ namespace Dynamic_Economy.Utils
                             historyQueue.Dequeue();
                             continue; // Skip the rest of the loop to check the next summary
                         }
-                        else if (demandSupplyDifference > totalOffersForItem)
+                        else if (demandSupplyDifference > 0)
                         {
                             priceAdjustmentFactor = 1.0 + _config.IncreasePriceFactorPercentage / 100.0;
                         }
@@ -137,15 +137,16 @@ namespace Dynamic_Economy.Utils
         public void StartPriceAdjustmentLoop()
         {
             LoggerHelper.DebugLog(Log, _config, $"STARTPRICEADJUSTMENTLOOP(): Starting price adjustment loop with interval: {_config.PriceUpdateIntervalInMinutes} minutes.");
-            _cancellationTokenSource = new CancellationTokenSource();
+            // Each loop keeps its own token, so a loop stopped and replaced by a new one still ends.
+            var cancellationTokenSource = _cancellationTokenSource = new CancellationTokenSource();
             Task.Run(async () =>
             {
-                while (!_cancellationTokenSource.IsCancellationRequested)
+                while (!cancellationTokenSource.IsCancellationRequested)
                 {
                     await AdjustPricesAsync();
                     try
                     {
-                        await Task.Delay(TimeSpan.FromMinutes(_config.PriceUpdateIntervalInMinutes), _cancellationTokenSource.Token);
+                        await Task.Delay(TimeSpan.FromMinutes(_config.PriceUpdateIntervalInMinutes), cancellationTokenSource.Token);
                     }
                     catch (TaskCanceledException)
                     {
@@ -182,8 +183,8 @@ namespace Dynamic_Economy.Utils
                     {
                         string serializedData = await reader.ReadToEndAsync();
                         // The lock is released before the count is logged. A file holding "null"
-                        // leaves the list null, and the next step then fails.
-                        lock (_transactionHistoryLock) { _transactionHistories = JsonConvert.DeserializeObject<List<Transaction>>(serializedData); }
+                        // reads as no purchases.
+                        lock (_transactionHistoryLock) { _transactionHistories = JsonConvert.DeserializeObject<List<Transaction>>(serializedData) ?? new List<Transaction>(); }
                         LoggerHelper.DebugLog(Log, _config, $"LOADTRANSACTIONHISTORIES(): Successfully loaded {_transactionHistories.Count} transaction histories.");
                     }
                 }

@@ -44,6 +44,8 @@ namespace Dynamic_Economy.Utils
             };
 
             var existingTransactions = LoadTransactions();
+            // A log that cannot be read is left as it is, not replaced by this purchase alone.
+            if (existingTransactions == null) return;
             existingTransactions.Add(newTransaction);
 
             SaveTransactions(existingTransactions);
@@ -81,7 +83,7 @@ namespace Dynamic_Economy.Utils
             catch (Exception ex)
             {
                 Log.Error(ex, "An error occurred while loading transactions.");
-                return new List<Transaction>();
+                return null;
             }
         }
         public static void SaveDemandSupplyDifferences(Dictionary<string, Queue<int>> differences)
