@@ -26,6 +26,41 @@ namespace Tests
             Directory.GetFiles(Path.Combine(server.NexusFolder, "inbox", "2")).OrderBy(f => f)
                 .Select(f => MyAPIGateway.Utilities.SerializeFromBinary<NexusMessage>(File.ReadAllBytes(f))).ToArray();
 
+        /// <summary>Lists a running server 2 with an empty inbox.</summary>
+        private static void LinkServer2(TestServer server)
+        {
+            Directory.CreateDirectory(Path.Combine(server.NexusFolder, "inbox", "2"));
+            File.WriteAllText(Path.Combine(server.NexusFolder, "servers", "2"), $"{Process.GetCurrentProcess().Id} Test 2");
+            // A send of the previous test server, or of this one's start, may still be on its way
+            // (the first in a process can take a while); what it sends is not this test's.
+            System.Threading.Thread.Sleep(1500);
+            foreach (var file in Directory.GetFiles(Path.Combine(server.NexusFolder, "inbox", "2"))) File.Delete(file);
+        }
+
+        /// <summary>The purchase log in a TransactionFile message sent to server 2, or null.</summary>
+        private static string SentTransactions(NexusMessage message)
+        {
+            if (message.Type != NexusMessage.MessageType.TransactionFile) return null;
+            using (var zip = new ZipArchive(new MemoryStream(message.TransactionFile)))
+            {
+                var entry = zip.GetEntry("AllTransactions.json");
+                if (entry == null) return null;
+                using (var reader = new StreamReader(entry.Open())) return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>Waits up to 15 seconds for a message to server 2 that meets the condition.</summary>
+        private static NexusMessage WaitForMessageToServer2(TestServer server, Func<NexusMessage, bool> condition)
+        {
+            for (var i = 0; i < 150; i++)
+            {
+                var message = MessagesForServer2(server).LastOrDefault(condition);
+                if (message != null) return message;
+                System.Threading.Thread.Sleep(100);
+            }
+            return null;
+        }
+
         [Fact]
         public void OfferFromALinkedServerIsHeldHere()
         {
@@ -112,40 +147,56 @@ namespace Tests
         {
             using (var server = new TestServer(c => c.IsPriceAdjustmentEnabled = true))
             {
-                Directory.CreateDirectory(Path.Combine(server.NexusFolder, "inbox", "2"));
-                File.WriteAllText(Path.Combine(server.NexusFolder, "servers", "2"), $"{Process.GetCurrentProcess().Id} Test 2");
-                // A file event of the previous test server may still be on its way; what it sends is not this test's.
-                System.Threading.Thread.Sleep(500);
-                foreach (var file in Directory.GetFiles(Path.Combine(server.NexusFolder, "inbox", "2"))) File.Delete(file);
+                LinkServer2(server);
                 server.Run("Admin !exchange add \"Gold Ingot\" 100", "Alice !market add \"Iron Ingot\" 10 5", "Bob !market buy 1 4");
+                Assert.NotNull(WaitForMessageToServer2(server, m => m.Type == NexusMessage.MessageType.ExchangeFile));
+                // Changes within five seconds of the last one sent are sent once that time has passed.
+                server.Run("Admin !exchange add \"Computer\" 50", "Bob !market buy 1 2");
 
-                // A change within five seconds of the last one sent is skipped, so the files are
-                // touched again until each has been sent.
-                var exchange = Path.Combine(server.Data, "Exchange", "Exchange.dat");
-                var transactions = Path.Combine(server.Data, "TransactionHistory", "AllTransactions.json");
-                string sentExchange = null, sentTransactions = null;
-                for (var i = 0; i < 30 && (sentExchange == null || sentTransactions == null); i++)
-                {
-                    System.Threading.Thread.Sleep(500);
-                    foreach (var message in MessagesForServer2(server))
-                    {
-                        if (message.Type == NexusMessage.MessageType.ExchangeFile)
-                            sentExchange = sentExchange ?? System.Text.Encoding.UTF8.GetString(message.ExchangeFile);
-                        if (message.Type == NexusMessage.MessageType.TransactionFile && sentTransactions == null)
-                            using (var zip = new ZipArchive(new MemoryStream(message.TransactionFile)))
-                            {
-                                var entry = zip.GetEntry("AllTransactions.json");
-                                if (entry != null)
-                                    using (var reader = new StreamReader(entry.Open())) sentTransactions = reader.ReadToEnd();
-                            }
-                    }
-                    File.SetLastWriteTime(exchange, DateTime.Now);
-                    File.SetLastWriteTime(transactions, DateTime.Now);
-                }
+                var exchange = WaitForMessageToServer2(server, m => m.Type == NexusMessage.MessageType.ExchangeFile && System.Text.Encoding.UTF8.GetString(m.ExchangeFile).Contains("Computer"));
+                var transactions = WaitForMessageToServer2(server, m => SentTransactions(m)?.Contains("\"Quantity\": 2") == true);
 
                 // What was sent first is the whole file, not one read while it was being written.
-                Assert.Contains("Gold Ingot", sentExchange);
-                Assert.Contains("Iron Ingot", sentTransactions);
+                var messages = MessagesForServer2(server);
+                Assert.Contains("Gold Ingot", System.Text.Encoding.UTF8.GetString(messages.First(m => m.Type == NexusMessage.MessageType.ExchangeFile).ExchangeFile));
+                Assert.Contains("Iron Ingot", messages.Select(SentTransactions).First(t => t != null));
+                Assert.Contains("Gold Ingot", System.Text.Encoding.UTF8.GetString(exchange.ExchangeFile));
+                Assert.Contains("\"Quantity\": 4", SentTransactions(transactions));
+            }
+        }
+
+        [Fact]
+        public void ReceivedTransactionsAreNotSentBackAndLaterPurchasesAreSent()
+        {
+            using (var server = new TestServer(c => c.IsPriceAdjustmentEnabled = true))
+            {
+                // What the start writes to the folder is not this test's.
+                while (!File.Exists(Path.Combine(server.Data, "TransactionHistory", "DemandSupplyDifferences.json"))) System.Threading.Thread.Sleep(50);
+                LinkServer2(server);
+                var source = Path.Combine(server.Storage, "history");
+                Directory.CreateDirectory(source);
+                File.WriteAllText(Path.Combine(source, "AllTransactions.json"), "[{\"BuyerId\":1002,\"ItemName\":\"Computer\",\"Quantity\":2}]");
+                ZipFile.CreateFromDirectory(source, source + ".zip");
+                LeaveMessageFromServer2(server, new NexusMessage { Type = NexusMessage.MessageType.TransactionFile, TransactionFile = File.ReadAllBytes(source + ".zip") });
+
+                // Longer than the cooldown, after which a change that it held back is sent.
+                System.Threading.Thread.Sleep(5500);
+                Assert.Empty(MessagesForServer2(server));
+
+                server.Run("Alice !market add \"Iron Ingot\" 10 5", "Bob !market buy 1 4");
+                var sent = SentTransactions(WaitForMessageToServer2(server, m => SentTransactions(m)?.Contains("Iron Ingot") == true));
+                Assert.Contains("Computer", sent);
+            }
+        }
+
+        [Fact]
+        public void ATransactionFileStillOpenIsNotSentAndEndsNothing()
+        {
+            using (var server = new TestServer())
+            {
+                using (new FileStream(Path.Combine(server.Data, "TransactionHistory", "AllTransactions.json"), FileMode.Create, FileAccess.Write, FileShare.None))
+                    Nexus.API.NexusManager.SendTransactionFolderToAllServers();
+                Assert.Contains("[log Error] NexusManager: Error occurred while zipping the TransactionHistory folder.", server.Output());
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using Dynamic_Economy;
 using Dynamic_Economy.Config;
 using Example;
@@ -87,12 +88,19 @@ namespace Tests
             return (int)Host.Players[player].Character.GetInventory().GetItemAmount(id);
         }
 
+        private static FieldInfo NexusField(string name) => typeof(NexusManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+
         public void Dispose()
         {
             Host.Stop();
-            // The plugin's file watchers last as long as its process; each test server is a process of its own.
+            // The plugin's file watchers, their cooldowns and send timers last as long as its process;
+            // each test server is a process of its own.
             foreach (var watcher in new[] { "_watcher", "_transactionFileWatcher" })
-                (typeof(NexusManager).GetField(watcher, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) as FileSystemWatcher)?.Dispose();
+                (NexusField(watcher).GetValue(null) as FileSystemWatcher)?.Dispose();
+            foreach (var timer in new[] { "_exchangeSendTimer", "_transactionSendTimer" })
+                ((Timer)NexusField(timer).GetValue(null)).Change(Timeout.Infinite, Timeout.Infinite);
+            foreach (var lastChange in new[] { "_lastFileChange", "_lastTransactionFileChange" })
+                NexusField(lastChange).SetValue(null, DateTime.MinValue);
             Console.SetOut(_console);
         }
     }

@@ -53,8 +53,12 @@ namespace Nexus.API
         private static void OnFileChanged(object source, FileSystemEventArgs e)
         {
             // Sprawdzamy, czy upłynęło wystarczająco dużo czasu od ostatniej zmiany
-            if ((DateTime.Now - _lastFileChange).TotalMilliseconds < FileChangeCooldown)
+            double sinceLastChange = (DateTime.Now - _lastFileChange).TotalMilliseconds;
+            if (sinceLastChange < FileChangeCooldown)
+            {
+                _exchangeSendTimer.Change(sinceLastChange < DelayBetweenAttempts ? DelayBetweenAttempts : FileChangeCooldown, Timeout.Infinite);
                 return;
+            }
 
             // The timestamp moves forward even when the event is then skipped because of
             // _isUpdating. A local write that lands while a received file is applied is therefore
@@ -66,11 +70,10 @@ namespace Nexus.API
 
             if (e.ChangeType == WatcherChangeTypes.Changed)
             {
-                // The first event of a write can come before the writer has finished, and where
-                // the file is not locked meanwhile it would be read half written.
-                Thread.Sleep(DelayBetweenAttempts);
+                // The first event of a write can come before the writer has finished, so the
+                // send waits DelayBetweenAttempts, for the events that follow too.
                 // If the 'Exchange.dat' file changes, send it to other servers
-                SendExchangeFileToAllServers();
+                _exchangeSendTimer.Change(DelayBetweenAttempts, Timeout.Infinite);
             }
         }
 
@@ -139,9 +142,11 @@ namespace Nexus.API
         // Method to handle receiving the 'Exchange.dat' file
         private static void HandleExchangeFile(NexusMessage message)
         {
-            // The flag blocks the watcher event raised by the write below, which would otherwise
-            // send the received file straight back to every server.
+            // The watcher is paused while the received file is written: the event of the write
+            // arrives after the flag is cleared, and would send the file straight back to every
+            // server.
             _isUpdating = true;
+            _watcher.EnableRaisingEvents = false;
             try
             {
                 // Sprawdzamy, czy lokalny plik 'Exchange.dat' różni się od otrzymanego
@@ -178,6 +183,7 @@ namespace Nexus.API
             }
             finally
             {
+                _watcher.EnableRaisingEvents = true;
                 _isUpdating = false;
             }
         }

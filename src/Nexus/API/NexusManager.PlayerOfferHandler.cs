@@ -89,12 +89,12 @@ namespace Nexus.API
                 // Wysłanie wiadomości Nexus do każdego serwera
                 foreach (var server in allServers)
                 {
-                    // A null ThisServer passes this check, and the constructor below then throws a
-                    // NullReferenceException that ends the whole loop in the catch.
+                    // As in the other senders, a null ThisServer means no server is skipped; the
+                    // message then names server 0 as its source.
                     if (server.ServerID != ThisServer?.ServerID) // Skip the source server
                     {
                         // Create a new Nexus message with the serialized offer data
-                        NexusMessage message = new NexusMessage(ThisServer.ServerID, server.ServerID, serializedOffer, NexusMessage.MessageType.PlayerOffers);
+                        NexusMessage message = new NexusMessage(ThisServer?.ServerID ?? 0, server.ServerID, serializedOffer, NexusMessage.MessageType.PlayerOffers);
 
                         // Serializacja wiadomości
                         byte[] serializedMessage = MyAPIGateway.Utilities.SerializeToBinary(message);

@@ -52,8 +52,12 @@ namespace Nexus.API
         {
             // This shares FileChangeCooldown with the exchange watcher but keeps its own
             // timestamp, so one path never blocks the other.
-            if ((DateTime.Now - _lastTransactionFileChange).TotalMilliseconds < FileChangeCooldown)
+            double sinceLastChange = (DateTime.Now - _lastTransactionFileChange).TotalMilliseconds;
+            if (sinceLastChange < FileChangeCooldown)
+            {
+                _transactionSendTimer.Change(sinceLastChange < DelayBetweenAttempts ? DelayBetweenAttempts : FileChangeCooldown, Timeout.Infinite);
                 return;
+            }
 
             _lastTransactionFileChange = DateTime.Now; // Update last change timestamp
 
@@ -64,11 +68,10 @@ namespace Nexus.API
 
             if (e.ChangeType == WatcherChangeTypes.Changed)
             {
-                // The first event of a write can come before the writer has finished, and where
-                // the file is not locked meanwhile it would be read half written.
-                Thread.Sleep(DelayBetweenAttempts);
+                // The first event of a write can come before the writer has finished, so the
+                // send waits DelayBetweenAttempts, for the events that follow too.
                 // If a file in the transaction folder changes, send the folder to other servers
-                SendTransactionFolderToAllServers();
+                _transactionSendTimer.Change(DelayBetweenAttempts, Timeout.Infinite);
             }
         }
 
@@ -131,6 +134,12 @@ namespace Nexus.API
                     attempt++;
                 }
             }
+            catch (IOException ex)
+            {
+                // The folder cannot be zipped while a file in it is still open. This runs on a
+                // timer's thread, where an exception would end the server process.
+                Log.Error(ex, "Error occurred while zipping the TransactionHistory folder.");
+            }
             finally
             {
                 _isUpdating = false;
@@ -140,8 +149,10 @@ namespace Nexus.API
         // Method to handle receiving the 'TransactionFolder' folder
         private static void HandleTransactionFolder(NexusMessage message)
         {
-            // Set before extraction, so the watcher does not send the extracted files back out.
+            // The watcher is paused while the folder is replaced: the events of the extraction
+            // arrive after the flag is cleared, and the watcher has to be bound to the new folder.
             _isUpdating = true;
+            if (_transactionFileWatcher != null) _transactionFileWatcher.EnableRaisingEvents = false;
             try
             {
                 try
@@ -171,6 +182,7 @@ namespace Nexus.API
             }
             finally
             {
+                if (_transactionFileWatcher != null && Directory.Exists(TransactionFolderPath)) _transactionFileWatcher.EnableRaisingEvents = true;
                 _isUpdating = false;
             }
         }

@@ -2,6 +2,7 @@ using NLog;
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Threading;
 using Sandbox.ModAPI;
 using Torch.API;
 using Torch.Commands;
@@ -30,7 +31,8 @@ namespace Nexus.API
 
         /// <summary>
         /// Shared by the exchange and transaction paths: while either sends or applies data, both
-        /// watchers ignore events, so files written from a received message are not sent back out.
+        /// watchers ignore events. Applying also pauses the watcher of what is written, since the
+        /// events of that write arrive after the flag is cleared.
         /// </summary>
         private static bool _isUpdating = false;
         /// <summary>
@@ -43,10 +45,13 @@ namespace Nexus.API
         // Dodanie pola do przechowywania czasu ostatniej zmiany
         private static DateTime _lastFileChange = DateTime.MinValue;
         /// <summary>
-        /// Milliseconds. Watcher events within 5000 ms of the last accepted event are dropped, even
-        /// when they come from a different write.
+        /// Milliseconds. A watcher event within 5000 ms of the last accepted event, even from a
+        /// different write, is not sent at once: it goes with the send of that event when it comes
+        /// within DelayBetweenAttempts of it, else 5000 ms after it when no later event comes.
         /// </summary>
         private const int FileChangeCooldown = 5000; // 5 sekund cooldown
+        private static readonly Timer _exchangeSendTimer = new Timer(_ => { if (!_isUpdating) SendExchangeFileToAllServers(); });
+        private static readonly Timer _transactionSendTimer = new Timer(_ => { if (!_isUpdating) SendTransactionFolderToAllServers(); });
 
         // Prevent multiple force syncs
         private static bool _isUpdatingForce = false;
