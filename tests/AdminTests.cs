@@ -92,11 +92,12 @@ namespace Tests
             using (var server = new TestServer(c => c.IsPriceAdjustmentEnabled = true))
             {
                 var log = Path.Combine(server.Data, "TransactionHistory", "AllTransactions.json");
-                File.WriteAllText(log, "[{\"BuyerId\":1002,\"ItemName\":\"Computer\",\"Quantity\":2}");
+                var cutShort = "[{\"BuyerId\":1002,\"ItemName\":\"Computer\",\"Quantity\":2}";
+                File.WriteAllText(log, cutShort);
 
                 server.Run("Alice !market add \"Iron Ingot\" 10 5", "Bob !market buy 1 4");
                 Assert.Equal(6, OfferUtilities.LoadOfferById(1).Quantity);
-                Assert.Equal("[{\"BuyerId\":1002,\"ItemName\":\"Computer\",\"Quantity\":2}", File.ReadAllText(log));
+                Assert.Equal(cutShort, File.ReadAllText(log));
             }
         }
 

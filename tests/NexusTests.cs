@@ -22,6 +22,16 @@ namespace Tests
             server.Nexus.Deliver();
         }
 
+        /// <summary>Leaves server 2's TransactionHistory folder, holding one purchase of 2 Computers.</summary>
+        private static void LeaveTransactionsFromServer2(TestServer server)
+        {
+            var source = Path.Combine(server.Storage, "history");
+            Directory.CreateDirectory(source);
+            File.WriteAllText(Path.Combine(source, "AllTransactions.json"), "[{\"BuyerId\":1002,\"ItemName\":\"Computer\",\"Quantity\":2}]");
+            ZipFile.CreateFromDirectory(source, source + ".zip");
+            LeaveMessageFromServer2(server, new NexusMessage { Type = NexusMessage.MessageType.TransactionFile, TransactionFile = File.ReadAllBytes(source + ".zip") });
+        }
+
         private static NexusMessage[] MessagesForServer2(TestServer server) =>
             Directory.GetFiles(Path.Combine(server.NexusFolder, "inbox", "2")).OrderBy(f => f)
                 .Select(f => MyAPIGateway.Utilities.SerializeFromBinary<NexusMessage>(File.ReadAllBytes(f))).ToArray();
@@ -110,11 +120,7 @@ namespace Tests
                 LeaveMessageFromServer2(server, new NexusMessage { Type = NexusMessage.MessageType.ExchangeFile, ExchangeFile = System.Text.Encoding.UTF8.GetBytes(exchange) });
                 Assert.Equal(80, Assert.Single(OfferUtilities.GetExchangeOffers()).Price);
 
-                var source = Path.Combine(server.Storage, "history");
-                Directory.CreateDirectory(source);
-                File.WriteAllText(Path.Combine(source, "AllTransactions.json"), "[{\"BuyerId\":1002,\"ItemName\":\"Computer\",\"Quantity\":2}]");
-                ZipFile.CreateFromDirectory(source, source + ".zip");
-                LeaveMessageFromServer2(server, new NexusMessage { Type = NexusMessage.MessageType.TransactionFile, TransactionFile = File.ReadAllBytes(source + ".zip") });
+                LeaveTransactionsFromServer2(server);
                 Assert.Equal("Computer", Assert.Single(TransactionHistoryUtilities.LoadTransactions()).ItemName);
             }
         }
@@ -173,11 +179,7 @@ namespace Tests
                 // What the start writes to the folder is not this test's.
                 while (!File.Exists(Path.Combine(server.Data, "TransactionHistory", "DemandSupplyDifferences.json"))) System.Threading.Thread.Sleep(50);
                 LinkServer2(server);
-                var source = Path.Combine(server.Storage, "history");
-                Directory.CreateDirectory(source);
-                File.WriteAllText(Path.Combine(source, "AllTransactions.json"), "[{\"BuyerId\":1002,\"ItemName\":\"Computer\",\"Quantity\":2}]");
-                ZipFile.CreateFromDirectory(source, source + ".zip");
-                LeaveMessageFromServer2(server, new NexusMessage { Type = NexusMessage.MessageType.TransactionFile, TransactionFile = File.ReadAllBytes(source + ".zip") });
+                LeaveTransactionsFromServer2(server);
 
                 // Longer than the cooldown, after which a change that it held back is sent.
                 System.Threading.Thread.Sleep(5500);
