@@ -180,8 +180,8 @@ namespace Dynamic_Economy
                 return;
             }
 
-            bool removedItem = Plugin._marketUtilities.AddItemToPlayer(Context.Player.SteamUserId, offer.ItemName, quantity);
-            if (!removedItem)
+            bool itemAdded = Plugin._marketUtilities.AddItemToPlayer(Context.Player.SteamUserId, offer.ItemName, quantity);
+            if (!itemAdded)
             {
                 Dynamic_EconomyMain.ChatManager.SendMessageAsOther("EXCHANGE", "Failed to add items to your inventory. It might be full.", Color.Red, Context.Player.SteamUserId);
                 return;

@@ -346,8 +346,7 @@ namespace Dynamic_Economy
 
             Dynamic_EconomyMain.ChatManager.SendMessageAsOther("MARKET", $"Purchased {quantity} x {offer.ItemName} for {totalCost} {CurrencySymbol}. Remaining in offer: {offer.Quantity}", Color.Green, Context.Player.SteamUserId);
 
-            var playerIdentityId = Context.Player.DisplayName;
-            var message = $"{playerIdentityId} purchased {quantity} x {offer.ItemName} for {totalCost} {CurrencySymbol}.";
+            var message = $"{Context.Player.DisplayName} purchased {quantity} x {offer.ItemName} for {totalCost} {CurrencySymbol}.";
             
             Dynamic_EconomyMain.ChatManager.SendMessageAsOther("MARKET", message, Color.Green, offer.SellerId);
             
