@@ -135,8 +135,7 @@ namespace Dynamic_Economy
 
             foreach (var offer in pagedOffers)
             {
-                string sellerName = offer.SellerNickname;
-                response.AppendLine($"> [ID: {offer.OfferId}] '{sellerName}' offers '{offer.ItemName}' (Qty: 1) for {Math.Round(offer.Price, 2)} {CurrencySymbol}/unit.");
+                response.AppendLine($"> [ID: {offer.OfferId}] '{offer.SellerNickname}' offers '{offer.ItemName}' (Qty: 1) for {Math.Round(offer.Price, 2)} {CurrencySymbol}/unit.");
             }
 
             response.AppendLine("------------------------------------------------");

@@ -110,13 +110,12 @@ namespace Dynamic_Economy
 
             // The cast truncates toward zero, so a fractional commission such as 12.7 charges 12.
             Context.Player.RequestChangeBalance(-(long)commission);
-            var sellerNickname = Context.Player.DisplayName;
 
             var offer = new Offer
             {
                 SellerId = Context.Player.SteamUserId,
                 SellerIdentityId = Context.Player.IdentityId,
-                SellerNickname = sellerNickname,
+                SellerNickname = Context.Player.DisplayName,
                 ItemName = itemName,
                 Quantity = quantity,
                 Price = price
@@ -248,8 +247,7 @@ namespace Dynamic_Economy
 
             foreach (var offer in offersToDisplay)
             {
-                string sellerNickname = offer.SellerNickname;
-                chatMessage.AppendLine($"> [ID: {offer.OfferId}] '{sellerNickname}' offers '{offer.ItemName}' (Qty: {offer.Quantity}) for {offer.Price} {CurrencySymbol}/unit.");
+                chatMessage.AppendLine($"> [ID: {offer.OfferId}] '{offer.SellerNickname}' offers '{offer.ItemName}' (Qty: {offer.Quantity}) for {offer.Price} {CurrencySymbol}/unit.");
             }
 
             chatMessage.AppendLine("------------------------------------------------");

@@ -144,7 +144,7 @@ namespace Dynamic_Economy
                         NexusManager.InitializeTransactionFileWatcher(StoragePath);
                     }
 
-                    var guiComm = new GUI_Communication(Config);
+                    new GUI_Communication(Config);
                     break;
                 case TorchSessionState.Unloading:
                     Log.Info("Session Unloading!");

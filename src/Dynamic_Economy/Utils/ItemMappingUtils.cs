@@ -15,19 +15,16 @@ namespace Dynamic_Economy.Utils
 
             foreach (var itemDefinition in MyDefinitionManager.Static.GetPhysicalItemDefinitions())
             {
-                MyPhysicalItemDefinition physicalItemDefinition = itemDefinition;
-                if (physicalItemDefinition == null)
+                if (itemDefinition == null)
                     continue;
 
-                MyObjectBuilderType typeId = itemDefinition.Id.TypeId;
-                string typeIdString = typeId.ToString();
-                MyStringHash myStringHash = itemDefinition.Id.SubtypeId;
-                string subtypeId = myStringHash.String;
-                string displayName = physicalItemDefinition.DisplayNameText;
+                string typeId = itemDefinition.Id.TypeId.ToString();
+                string subtypeId = itemDefinition.Id.SubtypeId.String;
+                string displayName = itemDefinition.DisplayNameText;
 
-                if (!string.IsNullOrEmpty(displayName) && !string.IsNullOrEmpty(typeIdString) && !string.IsNullOrEmpty(subtypeId))
+                if (!string.IsNullOrEmpty(displayName) && !string.IsNullOrEmpty(typeId) && !string.IsNullOrEmpty(subtypeId))
                 {
-                    itemMappings[displayName] = new Tuple<string, string>(typeIdString, subtypeId);
+                    itemMappings[displayName] = new Tuple<string, string>(typeId, subtypeId);
                 }
             }
 

@@ -34,11 +34,8 @@ namespace Dynamic_Economy.Utils
         {
             foreach (var itemDefinition in MyDefinitionManager.Static.GetPhysicalItemDefinitions())
             {
-                MyObjectBuilderType myObject = itemDefinition.Id.TypeId;
-                string typeId = myObject.ToString();
-
-                MyStringHash myString = itemDefinition.Id.SubtypeId;
-                string subtypeId = myString.String;
+                string typeId = itemDefinition.Id.TypeId.ToString();
+                string subtypeId = itemDefinition.Id.SubtypeId.String;
 
                 LoggerHelper.DebugLog(Log, _config, "ITEM(): Loading item: TypeId=" + typeId + ", SubtypeId=" + subtypeId);
 
