@@ -340,7 +340,7 @@ namespace Dynamic_Economy
             // identity id through the banking system. This lets the seller be paid even when
             // offline. Both amounts are truncated the same way by the cast.
             Context.Player.RequestChangeBalance(-(long)totalCost);
-            Sandbox.Game.GameSystems.BankingAndCurrency.MyBankingSystem.ChangeBalance(offer.SellerIdentityId, (long)totalCost);
+            MyBankingSystem.ChangeBalance(offer.SellerIdentityId, (long)totalCost);
 
             Dynamic_EconomyMain.ChatManager.SendMessageAsOther("MARKET", $"Purchased {quantity} x {offer.ItemName} for {totalCost} {CurrencySymbol}. Remaining in offer: {offer.Quantity}", Color.Green, Context.Player.SteamUserId);
 

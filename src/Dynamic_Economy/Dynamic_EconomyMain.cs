@@ -50,7 +50,7 @@ namespace Dynamic_Economy
 
         static readonly string CONFIG_FILE_NAME = "Dynamic_EconomyConfig.cfg";
         
-        public static global::Nexus.API.NexusAPI nexusAPI { get; private set; }
+        public static NexusAPI nexusAPI { get; private set; }
 
         /// <summary>
         /// This GUID identifies the Nexus plugin in Torch's plugin list. It is used to find that

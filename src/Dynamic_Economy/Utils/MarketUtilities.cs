@@ -227,7 +227,7 @@ namespace Dynamic_Economy.Utils
                 return false;
             }
 
-            var physicalObject = VRage.ObjectBuilders.MyObjectBuilderSerializer.CreateNewObject(itemDefinitionId) as MyObjectBuilder_PhysicalObject;
+            var physicalObject = MyObjectBuilderSerializer.CreateNewObject(itemDefinitionId) as MyObjectBuilder_PhysicalObject;
 
             var character = player.Character;
             if (character == null)
