@@ -128,7 +128,7 @@ namespace Dynamic_Economy
                 case TorchSessionState.Loaded:
                     Log.Info("Session Loaded!");
                     _marketUtilities.LoadAvailableItemTypesAndSubtypes();
-                    // The result is stored in the field, but the shown code does not read it.
+                    // The result is stored in the field, but nothing reads it.
                     _itemMappings = ItemMappingUtils.GenerateItemMappings();
                     // ConnectNexus comes after the config is updated so that the lobby flag and
                     // item mappings are current before any messages are sent.
