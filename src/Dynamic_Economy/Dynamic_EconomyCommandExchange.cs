@@ -96,7 +96,7 @@ namespace Dynamic_Economy
             }
 
 
-            var sortedAndFilteredOffers = offerList.OrderBy(o => 0);
+            var sortedOffers = offerList.OrderBy(o => 0);
 
             var sortFields = sortBy.ToLowerInvariant().Split(',').Where(s => !string.IsNullOrWhiteSpace(s));
             foreach (var field in sortFields)
@@ -107,13 +107,13 @@ namespace Dynamic_Economy
                 switch (modifiedField.Trim())
                 {
                     case "price":
-                        sortedAndFilteredOffers = descending ? sortedAndFilteredOffers.ThenByDescending(o => o.Price) : sortedAndFilteredOffers.ThenBy(o => o.Price);
+                        sortedOffers = descending ? sortedOffers.ThenByDescending(o => o.Price) : sortedOffers.ThenBy(o => o.Price);
                         break;
                     case "name":
-                        sortedAndFilteredOffers = descending ? sortedAndFilteredOffers.ThenByDescending(o => o.ItemName) : sortedAndFilteredOffers.ThenBy(o => o.ItemName);
+                        sortedOffers = descending ? sortedOffers.ThenByDescending(o => o.ItemName) : sortedOffers.ThenBy(o => o.ItemName);
                         break;
                     case "quantity":
-                        sortedAndFilteredOffers = descending ? sortedAndFilteredOffers.ThenByDescending(o => o.Quantity) : sortedAndFilteredOffers.ThenBy(o => o.Quantity);
+                        sortedOffers = descending ? sortedOffers.ThenByDescending(o => o.Quantity) : sortedOffers.ThenBy(o => o.Quantity);
                         break;
                 }
             }
@@ -127,7 +127,7 @@ namespace Dynamic_Economy
             }
 
             int startIndex = (pageNumber - 1) * 5;
-            var pagedOffers = sortedAndFilteredOffers.ThenBy(o => o.OfferId).Skip(startIndex).Take(5);
+            var pagedOffers = sortedOffers.ThenBy(o => o.OfferId).Skip(startIndex).Take(5);
 
             var response = new StringBuilder();
             response.AppendLine($"Exchange Offers (Page {pageNumber}/{totalPages}):");
