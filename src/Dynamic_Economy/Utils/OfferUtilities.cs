@@ -368,7 +368,7 @@ namespace Dynamic_Economy.Utils
                 if (!File.Exists(ExchangeFilePath)) return new List<Offer>();
 
                 string content = File.ReadAllText(ExchangeFilePath);
-                return DeserializeOffers(content) ?? new List<Offer>();
+                return DeserializeOffers(content);
             }
             catch (Exception ex)
             {
